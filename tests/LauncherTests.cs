@@ -213,7 +213,7 @@ public class LauncherTests
     }
 
     // Starts ProfitPilot.exe under mono as a user would, with stubs/ as its working directory so that
-    // it finds the stand-ins there, and presses Enter on each dialog it shows.
+    // it finds the stand-ins there, and presses Enter on the dialog it shows.
     private static int RunLauncher(string installRoot, string home, string arguments, StringBuilder output, out bool dialogShown)
     {
         ProcessStartInfo startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(installRoot, "ProfitPilot.exe") + "\" " + arguments);
@@ -242,6 +242,7 @@ public class LauncherTests
         launcher.BeginOutputReadLine();
         launcher.BeginErrorReadLine();
 
+        Process watcher = StartDialogWatcher();
         // The server and the cmd.exe stand-in inherit the output, so only the timed wait is
         // used: the untimed one would also wait for them.
         Stopwatch timer = Stopwatch.StartNew();
@@ -252,26 +253,30 @@ public class LauncherTests
                 launcher.Kill();
                 throw new TimeoutException("ProfitPilot.exe did not exit. Output: " + OutputText(output));
             }
-            dialogShown |= PressEnterOnDialog();
+            if (watcher.HasExited)
+            {
+                dialogShown |= watcher.ExitCode == 0;
+                watcher = StartDialogWatcher();
+            }
+        }
+        if (watcher.WaitForExit(300))
+        {
+            dialogShown |= watcher.ExitCode == 0;
+        }
+        else
+        {
+            watcher.Kill();
         }
         return launcher.ExitCode;
     }
 
-    private static bool PressEnterOnDialog()
+    // One xdotool waits for the dialog and presses its default button. It is not run once per
+    // poll because Xvfb here drops a connection that opens while another closes.
+    private static Process StartDialogWatcher()
     {
-        using (Process xdotool = Process.Start(new ProcessStartInfo("xdotool", "search --name ProfitPilot windowfocus --sync key Return")
-        {
-            UseShellExecute = false,
-            RedirectStandardError = true
-        }))
-        {
-            if (!xdotool.WaitForExit(5000))
-            {
-                xdotool.Kill();
-                return false;
-            }
-            return xdotool.ExitCode == 0;
-        }
+        ProcessStartInfo startInfo = new ProcessStartInfo("xdotool", "search --sync --name ProfitPilot windowfocus --sync key Return");
+        startInfo.UseShellExecute = false;
+        return Process.Start(startInfo);
     }
 
     private static string OutputText(StringBuilder output)
@@ -317,8 +322,23 @@ public class LauncherTests
             using (Process server = Process.GetProcessById(int.Parse(log.Substring(start, end - start))))
             {
                 server.Kill();
-                server.WaitForExit(5000);
             }
+            // Mono cannot wait for a process that it did not start, so the release of the port is
+            // awaited instead: the next test may bind it.
+            WaitFor(delegate()
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", 3010))
+                    {
+                        return false;
+                    }
+                }
+                catch (SocketException)
+                {
+                    return true;
+                }
+            }, 5000);
         }
         catch (ArgumentException)
         {
